@@ -134,6 +134,7 @@ namespace ReadEventLog1996
 				{
 					KeyID = "Неправильная контролья сумма! BAD CRC";
 					KeyGroup = 0;
+					return;
 				}
 
 				KeyID = "( ";
@@ -282,7 +283,7 @@ namespace ReadEventLog1996
 		public MainWindow()
 		{
 			InitializeComponent();
-			
+			txHexFilePath.Text = Properties.Settings.Default.HexFilePath;
 		}
 
 		private void txHexFilePath_PreviewDragOver(object sender, DragEventArgs e)
@@ -411,6 +412,7 @@ namespace ReadEventLog1996
 
 		private void btAnalyzeFile_Click(object sender, RoutedEventArgs e)
 		{
+			AnalyzeFile(txHexFilePath.Text);
 		}
 
 
