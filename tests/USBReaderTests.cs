@@ -5,13 +5,13 @@ using Xunit;
 
 namespace ReadEventLog1996.Tests
 {
-    // USBReader against the TmDrvApp stand-in: the iButton is DS1996.hex in the work folder.
+    // USBReader с заглушкой TmDrvApp: иБаттон - образ DS1996.hex в рабочей папке
     public class USBReaderTests : IDisposable
     {
         readonly string workDir = Directory.CreateTempSubdirectory().FullName;
         readonly string readerPath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "TmDrvApp.exe" : "TmDrvApp");
         readonly List<string> messages = new List<string>();
-        byte[] image = new byte[0x2000];
+        readonly byte[] image = new byte[0x2000];
 
         public USBReaderTests()
         {

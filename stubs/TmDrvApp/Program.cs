@@ -1,5 +1,5 @@
-// Stand-in for TmDrvApp.exe, the program that drives the iButton USB reader.
-// The iButton on the reader is the 8 KB memory image DS1996.hex in the working directory.
+// Заглушка TmDrvApp.exe, программы USB-считывателя иБаттон.
+// иБаттон на считывателе - образ памяти 8 КБ DS1996.hex в рабочей папке.
 using System;
 using System.IO;
 
