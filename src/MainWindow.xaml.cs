@@ -365,7 +365,7 @@ namespace ReadEventLog1996
 					fs.Seek(eventAddress, SeekOrigin.Begin);
 					byte[] progEtriesBuffer = reader.ReadBytes(9);
 					progEvents[i] = new EventLogEntry();
-					progEvents[i].ParseBinaryEntry(progEtriesBuffer);
+					progEvents[i].ParseBinaryEntry(progEtriesBuffer, false);
 				}
 
 				uint firstEventNumber = lastEventNumber - totalNumberOfEvents;
@@ -556,7 +556,7 @@ namespace ReadEventLog1996
 				sw.WriteLine(txInfo.Text);
 
 				sw.WriteLine("База замка:");
-				foreach (EventLogEntry eve in dataGridLockBase.ItemsSource)
+				foreach (EventLogEntry eve in dataGridLockBase.ItemsSource ?? new EventLogEntry[0])
 				{
 					sw.WriteLine("\"{0}\",\"{1}\",\"{2}\"", eve.KeyID, eve.KeyGroupString, eve.KeyGroup);
 				}
@@ -691,7 +691,7 @@ namespace ReadEventLog1996
 			FileStream fs = null;
 			try
 			{
-				fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+				fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
 
 				BinaryWriter writer = new BinaryWriter(fs);
 

@@ -178,6 +178,7 @@ namespace ReadEventLog1996
 
         private void StartReading(object objState)
         {
+            ReadInfo readInfo = (ReadInfo)objState;
             Process procRead = new Process();
             procRead.StartInfo.FileName = tmrDrvAppPath;
             procRead.StartInfo.WorkingDirectory = workDir;
@@ -190,14 +191,14 @@ namespace ReadEventLog1996
 
             // перенаправление стандартного потока в консоль
             procRead.StartInfo.RedirectStandardOutput = true;
-            procRead.OutputDataReceived += new DataReceivedEventHandler(procRead_OutputDataReceived);
+            procRead.OutputDataReceived += (sender, e) => procRead_OutputDataReceived(readInfo, e);
 
             // перенаправление стандартного потока ошибок
             procRead.StartInfo.RedirectStandardError = true;
-            procRead.ErrorDataReceived += new DataReceivedEventHandler(procRead_ErrorDataReceived);
+            procRead.ErrorDataReceived += (sender, e) => procRead_ErrorDataReceived(readInfo, e);
 
             // событие окончания процесса
-            procRead.Exited += procRead_Exited;
+            procRead.Exited += (sender, e) => procRead_Exited(readInfo, e);
 
             procRead.EnableRaisingEvents = true;
 
@@ -218,7 +219,7 @@ namespace ReadEventLog1996
             }
         }
 
-        void procRead_ErrorDataReceived(object sender, DataReceivedEventArgs e)
+        void procRead_ErrorDataReceived(ReadInfo readInfo, DataReceivedEventArgs e)
         {
             if(null != e.Data)
             {
@@ -230,7 +231,7 @@ namespace ReadEventLog1996
             }
         }
 
-        void procRead_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        void procRead_OutputDataReceived(ReadInfo readInfo, DataReceivedEventArgs e)
         {
             if(null != e.Data)
             {
@@ -243,7 +244,7 @@ namespace ReadEventLog1996
         }
 
         // после окончания выполнения процесса
-        void procRead_Exited(object sender, EventArgs e)
+        void procRead_Exited(ReadInfo readInfo, EventArgs e)
         {
             // подождем 1 сек, чтобы закрылась запись в файл
             DateTime waitUntil = DateTime.Now.AddSeconds(1);
@@ -340,6 +341,7 @@ namespace ReadEventLog1996
 
         private void StartWriting(object objState)
         {
+            ReadInfo readInfo = (ReadInfo)objState;
             Process procRead = new Process();
             procRead.StartInfo.FileName = tmrDrvAppPath;
             procRead.StartInfo.WorkingDirectory = workDir;
@@ -352,14 +354,14 @@ namespace ReadEventLog1996
 
             // перенаправление стандартного потока в консоль
             procRead.StartInfo.RedirectStandardOutput = true;
-            procRead.OutputDataReceived += new DataReceivedEventHandler(procRead_OutputDataReceived);
+            procRead.OutputDataReceived += (sender, e) => procRead_OutputDataReceived(readInfo, e);
 
             // перенаправление стандартного потока ошибок
             procRead.StartInfo.RedirectStandardError = true;
-            procRead.ErrorDataReceived += new DataReceivedEventHandler(procRead_ErrorDataReceived);
+            procRead.ErrorDataReceived += (sender, e) => procRead_ErrorDataReceived(readInfo, e);
 
             // событие окончания процесса
-            procRead.Exited += procWrite_Exited;
+            procRead.Exited += (sender, e) => procWrite_Exited(readInfo, e);
 
             procRead.EnableRaisingEvents = true;
 
@@ -381,7 +383,7 @@ namespace ReadEventLog1996
         }
 
         // после окончания выполнения процесса записи
-        void procWrite_Exited(object sender, EventArgs e)
+        void procWrite_Exited(ReadInfo readInfo, EventArgs e)
         {
             // подождем 1 сек, чтобы закрылась запись в файл
             DateTime waitUntil = DateTime.Now.AddSeconds(1);
