@@ -342,34 +342,34 @@ namespace ReadEventLog1996
         private void StartWriting(object objState)
         {
             ReadInfo readInfo = (ReadInfo)objState;
-            Process procRead = new Process();
-            procRead.StartInfo.FileName = tmrDrvAppPath;
-            procRead.StartInfo.WorkingDirectory = workDir;
-            procRead.StartInfo.Arguments = String.Format(
+            Process procWrite = new Process();
+            procWrite.StartInfo.FileName = tmrDrvAppPath;
+            procWrite.StartInfo.WorkingDirectory = workDir;
+            procWrite.StartInfo.Arguments = String.Format(
                  "/write {0} {1} \"{2}\"",
                  readInfo.Offset, readInfo.Length, readInfo.FilePath);
 
-            procRead.StartInfo.UseShellExecute = false;
-            procRead.StartInfo.CreateNoWindow = true;
+            procWrite.StartInfo.UseShellExecute = false;
+            procWrite.StartInfo.CreateNoWindow = true;
 
             // перенаправление стандартного потока в консоль
-            procRead.StartInfo.RedirectStandardOutput = true;
-            procRead.OutputDataReceived += (sender, e) => procRead_OutputDataReceived(readInfo, e);
+            procWrite.StartInfo.RedirectStandardOutput = true;
+            procWrite.OutputDataReceived += (sender, e) => procRead_OutputDataReceived(readInfo, e);
 
             // перенаправление стандартного потока ошибок
-            procRead.StartInfo.RedirectStandardError = true;
-            procRead.ErrorDataReceived += (sender, e) => procRead_ErrorDataReceived(readInfo, e);
+            procWrite.StartInfo.RedirectStandardError = true;
+            procWrite.ErrorDataReceived += (sender, e) => procRead_ErrorDataReceived(readInfo, e);
 
             // событие окончания процесса
-            procRead.Exited += (sender, e) => procWrite_Exited(readInfo, e);
+            procWrite.Exited += (sender, e) => procWrite_Exited(readInfo, e);
 
-            procRead.EnableRaisingEvents = true;
+            procWrite.EnableRaisingEvents = true;
 
             try
             {
-                procRead.Start();
-                procRead.BeginOutputReadLine();
-                procRead.BeginErrorReadLine();
+                procWrite.Start();
+                procWrite.BeginOutputReadLine();
+                procWrite.BeginErrorReadLine();
             }
             catch (Exception ex)
             {
