@@ -879,11 +879,11 @@ namespace ReadEventLog1996
 			List<string> stderr = null;
 
 			SetStatus("Читается иБаттон...");
-			if (usbReader.ReadIntoFile(tempHexPath, 0x0000, 0x2000, out stdout, out stderr))
+			if (usbReader.ReadIntoFile(tempHexPath, 0x0000, 0x2000, out stderr, out stdout))
 			{
 				SetStatus("Чтение успешно завершено.");
 
-				foreach (string line in stderr)
+				foreach (string line in stdout)
 				{
 					string lineLocal = line;
 					ThreadSafeAddLogLine(lineLocal);
@@ -900,11 +900,11 @@ namespace ReadEventLog1996
 			else
 			{
 				SetStatus("Ошибка чтения.");
-				foreach (string line in stdout)
+				foreach (string line in stderr)
 				{
 					ThreadSafeAddLogLine(line);
 				}
-				foreach (string line in stderr)
+				foreach (string line in stdout)
 				{
 					string lineLocal = line;
 					ThreadSafeAddLogLine(lineLocal);
@@ -1027,16 +1027,16 @@ namespace ReadEventLog1996
 					this.Cursor = Cursors.Wait;
 					SetStatus("Пишется иБаттон...");
 
-					if (usbReader.WriteIntoDS1996(binFilePath, ProgrSect_TechPage_Offset, 1632, out stdout, out stderr))
+					if (usbReader.WriteIntoDS1996(binFilePath, ProgrSect_TechPage_Offset, 1632, out stderr, out stdout))
 					{
-						foreach (string line in stderr)
+						foreach (string line in stdout)
 						{
 							string lineLocal = line;
 							ThreadSafeAddLogLine(lineLocal);
 						}
 
 						SetStatus("Проверка записи...");
-						if (usbReader.ReadIntoFile(verifyPath, ProgrSect_TechPage_Offset, 1632, out stdout, out stderr))
+						if (usbReader.ReadIntoFile(verifyPath, ProgrSect_TechPage_Offset, 1632, out stderr, out stdout))
 						{
 							if (FilesEqual(binFilePath, verifyPath))
 							{
@@ -1048,12 +1048,12 @@ namespace ReadEventLog1996
 							else
 							{
 								SetStatus("Ошибка проверки записи");
-								foreach (string line in stdout)
+								foreach (string line in stderr)
 								{
 									string lineLocal = line;
 									ThreadSafeAddLogLine(lineLocal);
 								}
-								foreach (string line in stderr)
+								foreach (string line in stdout)
 								{
 									string lineLocal = line;
 									ThreadSafeAddLogLine(lineLocal);
@@ -1087,12 +1087,12 @@ namespace ReadEventLog1996
 					}
 					else
 					{
-						foreach (string line in stdout)
+						foreach (string line in stderr)
 						{
 							string lineLocal = line;
 							ThreadSafeAddLogLine(lineLocal);
 						}
-						foreach (string line in stderr)
+						foreach (string line in stdout)
 						{
 							string lineLocal = line;
 							ThreadSafeAddLogLine(lineLocal);
