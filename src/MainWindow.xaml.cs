@@ -183,7 +183,7 @@ namespace ReadEventLog1996
 							// 8 shifts later, the bit does not reach index 7.
 							//
 							// So, the CRC-8 key applied is really only an 0x18
-							crc ^= (byte)0x18;
+							crc ^= 0x18;
 						}
 						else
 						{
@@ -885,8 +885,7 @@ namespace ReadEventLog1996
 
 				foreach (string line in stdout)
 				{
-					string lineLocal = line;
-					ThreadSafeAddLogLine(lineLocal);
+					ThreadSafeAddLogLine(line);
 				}
 
 				this.Cursor = Cursors.Arrow;
@@ -906,8 +905,7 @@ namespace ReadEventLog1996
 				}
 				foreach (string line in stdout)
 				{
-					string lineLocal = line;
-					ThreadSafeAddLogLine(lineLocal);
+					ThreadSafeAddLogLine(line);
 				}
 
 				this.Cursor = Cursors.Arrow;
@@ -1031,8 +1029,7 @@ namespace ReadEventLog1996
 					{
 						foreach (string line in stdout)
 						{
-							string lineLocal = line;
-							ThreadSafeAddLogLine(lineLocal);
+							ThreadSafeAddLogLine(line);
 						}
 
 						SetStatus("Проверка записи...");
@@ -1050,13 +1047,11 @@ namespace ReadEventLog1996
 								SetStatus("Ошибка проверки записи");
 								foreach (string line in stderr)
 								{
-									string lineLocal = line;
-									ThreadSafeAddLogLine(lineLocal);
+									ThreadSafeAddLogLine(line);
 								}
 								foreach (string line in stdout)
 								{
-									string lineLocal = line;
-									ThreadSafeAddLogLine(lineLocal);
+									ThreadSafeAddLogLine(line);
 								}
 
 								if (--nAttemptsLeft >= 0)
@@ -1089,13 +1084,11 @@ namespace ReadEventLog1996
 					{
 						foreach (string line in stderr)
 						{
-							string lineLocal = line;
-							ThreadSafeAddLogLine(lineLocal);
+							ThreadSafeAddLogLine(line);
 						}
 						foreach (string line in stdout)
 						{
-							string lineLocal = line;
-							ThreadSafeAddLogLine(lineLocal);
+							ThreadSafeAddLogLine(line);
 						}
 						this.Cursor = Cursors.Arrow;
 
