@@ -155,7 +155,7 @@ namespace ReadEventLog1996
 				byte b = 0;
 				byte feedback_bit = 0;
 				byte data = 0x00;
-				byte SerialNum_Index = 0;
+				byte feedback_msb = 0;
 				
 
 				b = 0;
@@ -173,7 +173,7 @@ namespace ReadEventLog1996
 						{
 							// If the bit in index '7' is a '1', then we set the 0x80
 							// in preparation to right shift.
-							SerialNum_Index = 0x80;
+							feedback_msb = 0x80;
 
 							// If the LSB of the Feedback had a '1', then we apply
 							// the CRC-8 key of: 0001 1000 = (use 0x18, but start with the 
@@ -188,14 +188,14 @@ namespace ReadEventLog1996
 						else
 						{
 							// Nothing to xor with, just shift to the right.
-							SerialNum_Index = 0x00;
+							feedback_msb = 0x00;
 						}
 
 						// Shift the CRC to the right one to prepare for the next bit.
 						crc >>= 1;
 
 						// Set MSB of CRC '7' to the feedback bit.
-						crc |= SerialNum_Index;
+						crc |= feedback_msb;
 
 						// Get next bit of input data.
 						if ((data & 0x01) == 0x01)
@@ -276,7 +276,7 @@ namespace ReadEventLog1996
 
 
 		public const int ProgrSect_TechPage_Offset = 0x1840;
-		public const int ProgrSet_FirstKey_Offset = 0x1860;
+		public const int ProgrSect_FirstKey_Offset = 0x1860;
 
 
 
@@ -363,9 +363,9 @@ namespace ReadEventLog1996
 				{
 					eventAddress = eventsStartAddress + i * 9;
 					fs.Seek(eventAddress, SeekOrigin.Begin);
-					byte[] progEtriesBuffer = reader.ReadBytes(9);
+					byte[] progEntriesBuffer = reader.ReadBytes(9);
 					progEvents[i] = new EventLogEntry();
-					progEvents[i].ParseBinaryEntry(progEtriesBuffer, false);
+					progEvents[i].ParseBinaryEntry(progEntriesBuffer, false);
 				}
 
 				uint firstEventNumber = lastEventNumber - totalNumberOfEvents;
@@ -490,9 +490,9 @@ namespace ReadEventLog1996
 				{
 					eventAddress = eventsStartAddress + i * entityLength;
 					fs.Seek(eventAddress, SeekOrigin.Begin);
-					byte[] progEtriesBuffer = reader.ReadBytes(entityLength);
+					byte[] progEntriesBuffer = reader.ReadBytes(entityLength);
 					progEvents[i] = new EventLogEntry();
-					progEvents[i].ParseBinaryEntry(progEtriesBuffer, checkEntityCRC);
+					progEvents[i].ParseBinaryEntry(progEntriesBuffer, checkEntityCRC);
 				}
 
 				uint firstEventNumber = lastEventNumber - totalNumberOfEvents;
